@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -251,7 +252,8 @@ internal static class BetaLauncher
 
     private static HttpWebResponse Request(string file)
     {
-        var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri("https://game-portal.example/downloads/updates/"), file));
+        var request = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(
+            ConfigurationManager.AppSettings["UpdateServer"] ?? "https://game-portal.example/downloads/updates/"), file));
         // Redirects are not followed, and Request treats any status other than 200 as a failure.
         request.AllowAutoRedirect = false;
         request.Timeout = 20000;
@@ -284,7 +286,7 @@ internal static class BetaLauncher
             manifest = Convert.FromBase64String(lines[0]);
             using (var rsa = new RSACryptoServiceProvider()) {
                 rsa.PersistKeyInCsp = false;
-                rsa.FromXmlString("<RSAKeyValue><Modulus>yrXx+GwRHJktpRESOTRaDKBqemCKfSPLeQLyUeyI4x7wkKEFxH3iMVtdSgEntikIC5PXbDKMjcngVrbeQ3v9SYsfmeA+6euHFBVE7qksFOPmhJX+mNmKVyM0hp9BTa1NidfjtyTsFImc/L59wNHf/VvLcNa2bQJRPNZmNZ11CnZw06Hj8baxJNwIEf3nhNJvx0ed5RjMlTTah/7uATSopKTNa0ekgIfA65dt+LvRO+8Jt/84ZcEyHzvOk/XZdq67N8kBxUcN/LFc0SSw+fHpuCFBXdqET1jQ0iRKOcMJo/AJhIIWeUpqsvzOTYzXPSX4hlfa/oN8yPb7XHH6YjpQq8fnDDZC6vOKGK9hDbxxHH/lieLdq3p0rQ8rLd9tSfd4F2IfTJE/AD83HHeW7VbR4SIiFJpJsGWOAzYlljupi3rq7BP3ZLRXYgnVoKHlZRS8AzeDrUJNTA3Jl2RWGJujSjlSFWvauNLHQTII57CxfonG6bUDCpINq3yPM0ic6ihV</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+                rsa.FromXmlString(ConfigurationManager.AppSettings["UpdateKey"] ?? "<RSAKeyValue><Modulus>yrXx+GwRHJktpRESOTRaDKBqemCKfSPLeQLyUeyI4x7wkKEFxH3iMVtdSgEntikIC5PXbDKMjcngVrbeQ3v9SYsfmeA+6euHFBVE7qksFOPmhJX+mNmKVyM0hp9BTa1NidfjtyTsFImc/L59wNHf/VvLcNa2bQJRPNZmNZ11CnZw06Hj8baxJNwIEf3nhNJvx0ed5RjMlTTah/7uATSopKTNa0ekgIfA65dt+LvRO+8Jt/84ZcEyHzvOk/XZdq67N8kBxUcN/LFc0SSw+fHpuCFBXdqET1jQ0iRKOcMJo/AJhIIWeUpqsvzOTYzXPSX4hlfa/oN8yPb7XHH6YjpQq8fnDDZC6vOKGK9hDbxxHH/lieLdq3p0rQ8rLd9tSfd4F2IfTJE/AD83HHeW7VbR4SIiFJpJsGWOAzYlljupi3rq7BP3ZLRXYgnVoKHlZRS8AzeDrUJNTA3Jl2RWGJujSjlSFWvauNLHQTII57CxfonG6bUDCpINq3yPM0ic6ihV</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
                 // The signature covers the decoded first line only, so version, hash and size are
                 // trusted only after this check passes.
                 if (!rsa.VerifyData(manifest, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(lines[1])))
