@@ -14,8 +14,9 @@ using System.Threading;
 
 public sealed class UpdateServer : IDisposable
 {
+    private static readonly string Address = ConfigurationManager.AppSettings["UpdateServer"];
     private readonly HttpListener listener = new HttpListener();
-    private readonly string root = new Uri(ConfigurationManager.AppSettings["UpdateServer"]).AbsolutePath;
+    private readonly string root = new Uri(Address).AbsolutePath;
     private readonly string version;
     private readonly byte[] release, package;
 
@@ -37,7 +38,7 @@ public sealed class UpdateServer : IDisposable
                     + Convert.ToBase64String(rsa.SignData(manifest, "SHA256")));
             }
         }
-        listener.Prefixes.Add(ConfigurationManager.AppSettings["UpdateServer"]);
+        listener.Prefixes.Add(Address);
         listener.Start();
         new Thread(Serve) { IsBackground = true }.Start();
     }
@@ -71,7 +72,7 @@ public sealed class UpdateServer : IDisposable
     {
         string keyXml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdateKey.xml"));
         using (new UpdateServer(args.Length == 2 ? args[0] : null, args.Length == 2 ? args[1] : null, keyXml)) {
-            Console.WriteLine("Serving " + ConfigurationManager.AppSettings["UpdateServer"] + ", stop with Ctrl+C.");
+            Console.WriteLine("Serving " + Address + ", stop with Ctrl+C.");
             Thread.Sleep(Timeout.Infinite);
         }
     }
