@@ -52,6 +52,7 @@ public sealed class UpdateServer : IDisposable
             string file = context.Request.Url.AbsolutePath.Substring(root.Length);
             byte[] body = file == "release.txt" ? release : file == "client-" + version + ".zip" ? package : null;
             using (var response = context.Response) {
+                response.KeepAlive = false; // no pooled connection outlives a restarted stand-in
                 if (package == null) response.StatusCode = 403;
                 else if (body == null) response.StatusCode = 404;
                 else {
