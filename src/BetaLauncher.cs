@@ -195,13 +195,12 @@ internal static class BetaLauncher
 
         private async Task RunUpdate(bool launch)
         {
-            string path = null;
             updating = true;
             play.Enabled = update.Enabled = false;
             progressBar.Visible = true;
             var progress = new Progress<string>(delegate(string message) { status.Text = message; });
             try {
-                path = await Task.Run(() => BetaLauncher.Update(progress));
+                string path = await Task.Run(() => BetaLauncher.Update(progress));
                 // The folder name starts with the version, so splitting on '-' yields e.g.
                 // "1.4.2".
                 if (!launch) { status.Text = "Client " + Path.GetFileName(path).Split('-')[0] + " is ready to play."; return; }
